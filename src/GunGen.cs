@@ -1,5 +1,5 @@
 /*
- * Declares the choices for a weapon's spawn type, camo pattern and sight style.
+ * Declares the choices for a weapon's spawn type and sight style; the camo pattern is in Skins.cs.
  */
 namespace MoreGuns;
 
@@ -9,21 +9,6 @@ internal enum SpawnKind
     Gun,
     Melee,
     Launcher,
-}
-
-internal enum Pattern
-{
-    Gradient,
-    Camo,
-    Digital,
-    Tiger,
-    Carbon,
-    Veins,
-    Pearl,
-    Hex,
-    Scales,
-    Hazard,
-    Panels,
 }
 
 // Sight styles.

@@ -6,14 +6,10 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using FishNet.Connection;
 using FishNet.Object;
-using FishNet.Transporting;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace MoreGuns
 {

@@ -352,13 +352,13 @@ public class Plugin : BaseUnityPlugin
 			if (OnlyNewGuns.Value)
 			{
 				pool = Guns.All.Where(g => g.Template != null && g.Enabled.Value && g.Kind == kind).ToList();
-				// OnlyNewGuns ignores the chance and the Other kind, and falls back to any enabled
+				// OnlyNewGuns ignores the chance and the None kind, and falls back to any enabled
 				// gun when none match the kind.
 				if (pool.Count == 0) pool = Guns.All.Where(g => g.Template != null && g.Enabled.Value).ToList();
 			}
 			else
 			{
-				if (kind == SpawnKind.Other) return;
+				if (kind == SpawnKind.None) return;
 				// Next(100) gives 0 to 99, so a chance of 25 swaps on rolls 0 to 24.
 				if (rng.Next(100) >= ReplaceChance.Value) return;
 				pool = Guns.All.Where(g => g.Template != null && g.Enabled.Value && g.Kind == kind).ToList();
