@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FishNet.Managing;
 using FishNet.Object;
 using MoreGuns;
@@ -22,7 +23,7 @@ namespace MoreGuns.Tests;
 [CollectionDefinition("host")]
 public class HostCollection : ICollectionFixture<Host> { }
 
-public sealed class Host
+public sealed class Host : IDisposable
 {
     public static readonly short[] UserWav = Enumerable.Range(0, 4410).Select(i => (short)(Math.Sin(i * 0.05) * 12000)).ToArray();
 
@@ -63,9 +64,21 @@ public sealed class Host
         Guns.All.Remove(lost);
     }
 
+    public void Dispose()
+    {
+        try { Directory.Delete(Dir, true); }
+        catch (IOException) { }
+    }
+
     public string Log => log.ToString();
     public string ExportDir => Path.Combine(Dir, "BepInEx", "config", "MoreGuns", "export");
     internal static GunDef Gun(string id) => Guns.ById(id);
+
+    /// <summary>Waits up to five seconds for work that the plug-in hands to a background thread.</summary>
+    public static void WaitFor(Func<bool> done)
+    {
+        for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
+    }
 
     /// <summary>Log lines written while the action ran.</summary>
     public string LogOf(Action action)
