@@ -59,11 +59,11 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
-        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);

@@ -149,7 +149,6 @@ namespace UnityEngine
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Light : Behaviour
@@ -233,13 +232,10 @@ namespace UnityEngine
     {
         static Texture2D gray;
 
-        public TextureFormat format { get; }
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
 
@@ -297,12 +293,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        /// <summary>Only the texture is kept: the sprite's area, pivot and scale matter to a renderer alone.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     /// <summary>PNG in and out through BigGustave; PNG rows run top down, Unity's bottom up.</summary>
