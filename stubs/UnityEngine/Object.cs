@@ -112,6 +112,7 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Unity waits for the end of the frame; nothing here looks at an object in between, so it goes at once.</summary>
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj)
