@@ -68,7 +68,8 @@ public class SoundTests
             var log = host.LogOf(() =>
             {
                 File.WriteAllBytes(path, Host.Wav(1, 8, 1, new byte[] { 1, 2, 3 }));
-                Assert.Equal((1, synth), (Sounds.Clip("MG_Viper").channels, Sounds.Clip("MG_Viper").samples));
+                var fallback = Sounds.Clip("MG_Viper");
+                Assert.Equal((1, synth), (fallback.channels, fallback.samples));
                 File.WriteAllBytes(path, new byte[] { 0x52, 0x49, 0x46, 0x46, 9, 0, 0, 0, 0x57, 0x41, 0x56, 0x45, 0x66, 0x6D, 0x74, 0x20, 16 });
                 Assert.Equal(synth, Sounds.Clip("MG_Viper").samples);
             });
