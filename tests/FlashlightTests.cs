@@ -33,16 +33,16 @@ public class FlashlightTests
         var you = Game.SpawnPlayer("you", new Vector3(50f, 0f, 50f), 1, true);
         var enemy = Game.SpawnPlayer("enemy", new Vector3(60f, 0f, 50f), 2, false);
         var typing = new GameObject("chat field");
-        var onGround = UnityEngine.Object.Instantiate(Host.Gun("MG_BulletHose").Template);
+        var onGround = UnityEngine.Object.Instantiate(Guns.ById("MG_BulletHose").Template);
         try
         {
-            var yours = Game.Give(you, Host.Gun("MG_Viper").Template);
+            var yours = Game.Give(you, Guns.ById("MG_Viper").Template);
             var lamp = yours.GetComponentInChildren<Light>(true);
             var lens = lamp.transform.parent.Find("MG_FlashLens");
             var dropped = onGround.GetComponentInChildren<Light>(true);
             Engine.RunFrames(1);
             Assert.Equal((LightType.Spot, true, true), (lamp.type, lamp.enabled, lens.gameObject.activeSelf));
-            Assert.True((yours.transform.TransformPoint(Host.Gun("MG_Viper").LightPos) - lamp.transform.position).magnitude < 1e-4f);
+            Assert.True((yours.transform.TransformPoint(Guns.ById("MG_Viper").LightPos) - lamp.transform.position).magnitude < 1e-4f);
             Assert.False(dropped.enabled);
 
             Press();
@@ -53,13 +53,13 @@ public class FlashlightTests
             Assert.False(lamp.enabled);
             EventSystem.current.SetSelectedGameObject(null);
 
-            var theirs = Game.Give(enemy, Host.Gun("MG_SlugGun").Template).GetComponentInChildren<Light>(true);
+            var theirs = Game.Give(enemy, Guns.ById("MG_SlugGun").Template).GetComponentInChildren<Light>(true);
             Engine.RunFrames(1);
             Assert.True(theirs.enabled);
 
             Press();
             Assert.True(lamp.enabled);
-            Assert.Null(Host.Gun("MG_HandCannon").Template.GetComponentInChildren<Light>(true));
+            Assert.Null(Guns.ById("MG_HandCannon").Template.GetComponentInChildren<Light>(true));
         }
         finally
         {

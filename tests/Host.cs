@@ -72,7 +72,6 @@ public sealed class Host : IDisposable
 
     public string Log => log.ToString();
     public string ExportDir => Path.Combine(Dir, "BepInEx", "config", "MoreGuns", "export");
-    internal static GunDef Gun(string id) => Guns.ById(id);
 
     /// <summary>Waits up to five seconds for work that the plug-in hands to a background thread.</summary>
     public static void WaitFor(Func<bool> done)

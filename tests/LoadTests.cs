@@ -45,7 +45,7 @@ public class LoadTests
             Assert.Contains(g.Template.GetComponent<FishNet.Object.NetworkObject>(), prefabs);
             Assert.Contains($"Gun ready: {g.Display} (from {g.Base}", host.Log);
         }
-        var cannon = Host.Gun("MG_HandCannon").Template.GetComponent<Gun>();
+        var cannon = Guns.ById("MG_HandCannon").Template.GetComponent<Gun>();
         Assert.Equal((4f, 5, 0.6f), (cannon.damage, cannon.currentAmmo, cannon.timeBetweenFire));
         Assert.Equal(1, GamePrefabs.Weapon("Revolver").GetComponent<Gun>().damage);
         Assert.Equal(host.BuiltIns + 18, prefabs.Count);
@@ -54,10 +54,10 @@ public class LoadTests
         // the switched-off pulsar is built and registered but not listed
         var listed = Guns.All.Where(g => g.Id != "MG_Pulsar").ToList();
         Assert.Equal(GamePrefabs.Weapons.Count + listed.Count, SpawnerManager.AllWeapons.Length);
-        Assert.DoesNotContain(Host.Gun("MG_Pulsar").Template, SpawnerManager.AllWeapons);
+        Assert.DoesNotContain(Guns.ById("MG_Pulsar").Template, SpawnerManager.AllWeapons);
         Assert.False(SpawnerManager.NameToIndexDict.ContainsKey("MG_Pulsar"));
         Assert.All(listed, g => Assert.Same(g.Template, SpawnerManager.AllWeapons[SpawnerManager.NameToIndexDict[g.Id]]));
-        Assert.Same(Host.Gun("MG_Viper").Template, SpawnerManager.NameToWeaponDict["MG_Viper"]);
+        Assert.Same(Guns.ById("MG_Viper").Template, SpawnerManager.NameToWeaponDict["MG_Viper"]);
     }
 
     [Fact]

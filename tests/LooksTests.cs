@@ -52,7 +52,7 @@ public class LooksTests
     [Fact]
     public void ACachedSkinIsReadBackAndACorruptOneIsPaintedAgain()
     {
-        var g = Host.Gun("MG_HandCannon");
+        var g = Guns.ById("MG_HandCannon");
         var file = Directory.GetFiles(Directory.GetDirectories(CacheRoot)[0], "T_Revolver_gold_*.png").Single();
         var png = new Texture2D(2, 2);
         Host.WaitFor(() => png.LoadImage(File.ReadAllBytes(file)));
@@ -78,7 +78,7 @@ public class LooksTests
     public void PartsHangUnderTheLargestMeshAndBorrowDonorMeshes()
     {
         var donor = GamePrefabs.Weapon("FlashLight").GetComponentInChildren<MeshFilter>(true).sharedMesh;
-        Assert.Null(Models.Holder(Host.Gun("MG_Mortar").Template));
+        Assert.Null(Models.Holder(Guns.ById("MG_Mortar").Template));
         foreach (var g in Guns.All.Where(g => Models.ById.ContainsKey(g.Id)))
         {
             var holder = Models.Holder(g.Template);
@@ -126,6 +126,6 @@ public class LooksTests
             Assert.Equal(255, px[size / 2 * size + size / 2].a);
             Assert.Equal(g.Sight == Sight.Scope ? 255 : 0, px[0].a);
         }
-        Assert.True(Host.Gun("MG_Featherweight").Template.GetComponent<ItemBehaviour>().aimWeapon);
+        Assert.True(Guns.ById("MG_Featherweight").Template.GetComponent<ItemBehaviour>().aimWeapon);
     }
 }

@@ -45,8 +45,8 @@ public class SoundTests
             float peak = data.Max(Math.Abs);
             Assert.True(Math.Abs(Rms(data) - stock) < 1e-3f || Math.Abs(peak - 0.97f) < 1e-3f, $"{g.Id}: rms {Rms(data)}, stock {stock}, peak {peak}");
         }
-        Assert.Equal("MG_Cleaver_alt", Host.Gun("MG_Cleaver").Template.GetComponent<MeleeWeapon>().secondAttackClip.name);
-        Assert.Equal("MG_Gravhammer_alt", Host.Gun("MG_Gravhammer").Template.GetComponent<MeleeWeapon>().secondAttackClip.name);
+        Assert.Equal("MG_Cleaver_alt", Guns.ById("MG_Cleaver").Template.GetComponent<MeleeWeapon>().secondAttackClip.name);
+        Assert.Equal("MG_Gravhammer_alt", Guns.ById("MG_Gravhammer").Template.GetComponent<MeleeWeapon>().secondAttackClip.name);
         Assert.Null(GamePrefabs.Weapon("Flamberge").GetComponent<MeleeWeapon>().secondAttackClip);
     }
 

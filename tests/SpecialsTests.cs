@@ -34,7 +34,7 @@ public sealed class SpecialsTests : System.IDisposable
     [Fact]
     public void EverySwingOfTheHammerSlamsTheEnemiesAheadAndSparesTheRest()
     {
-        var template = Host.Gun("MG_Gravhammer").Template.GetComponent<MeleeWeapon>();
+        var template = Guns.ById("MG_Gravhammer").Template.GetComponent<MeleeWeapon>();
         Assert.Equal((1.2f, 1.8f, 0.25f, 0.4f), (template.timeBetweenBaseAttack, template.timeBetweenSecondAttack, template.baseAttackDuration, template.secondAttackDuration));
         Assert.Equal((100f, 100f, 45f, 25f, true, 3), (template.baseAttackDamage, template.secondAttackDamage, template.repulseForce, template.playerKnockback, template.bounceHolder, template.hitsAmount));
         Assert.Equal((150f, 1.8f), (template.ragdollEjectForce, template.strength));
@@ -75,7 +75,7 @@ public sealed class SpecialsTests : System.IDisposable
         var front = Player("front", 0f, 2f, 2);
         var far = Player("far", 0f, 5.5f, 2);
         var behind = Player("behind", 0f, -4f, 2);
-        var hammer = Game.Give(you, Host.Gun("MG_Gravhammer").Template).GetComponent<MeleeWeapon>();
+        var hammer = Game.Give(you, Guns.ById("MG_Gravhammer").Template).GetComponent<MeleeWeapon>();
         scene.Add(hammer.gameObject);
 
         hammer.TriggerAttack(true);
@@ -100,7 +100,7 @@ public sealed class SpecialsTests : System.IDisposable
     public void TheMortarFiresACloneOfTheRocketAsASlowDroppingShellWithABiggerBlast()
     {
         var stock = GamePrefabs.Weapon("RocketLauncher").GetComponent<DualLauncher>()._projectile;
-        var mortar = Host.Gun("MG_Mortar").Template.GetComponent<DualLauncher>();
+        var mortar = Guns.ById("MG_Mortar").Template.GetComponent<DualLauncher>();
         var shell = mortar._projectile;
         Assert.NotSame(stock, shell);
         Assert.Equal("MG_Mortar_Shell", shell.name);
@@ -112,7 +112,7 @@ public sealed class SpecialsTests : System.IDisposable
 
         Assert.Equal((40f, true, 3f), (stock.MOVE_RATE, stock.usePhysics, stock.explosionRadius));
         Assert.Equal(Vector3.one, stock.hitVfx.transform.localScale);
-        var spawned = Object.Instantiate(Host.Gun("MG_Mortar").Template);
+        var spawned = Object.Instantiate(Guns.ById("MG_Mortar").Template);
         scene.Add(spawned);
         Assert.Same(shell, spawned.GetComponent<DualLauncher>()._projectile);
     }
@@ -121,7 +121,7 @@ public sealed class SpecialsTests : System.IDisposable
     public void TheCleaverSwingsFasterAndItsSecondAttackHitsHarderAndPropels()
     {
         var stock = GamePrefabs.Weapon("Flamberge").GetComponent<MeleeWeapon>();
-        var cleaver = Host.Gun("MG_Cleaver").Template.GetComponent<MeleeWeapon>();
+        var cleaver = Guns.ById("MG_Cleaver").Template.GetComponent<MeleeWeapon>();
         Assert.Equal((0.3f, 0.16f, 0.06f, 0.8f), (cleaver.timeBetweenBaseAttack, cleaver.baseAttackDuration, cleaver.firstAttackDelay, cleaver.timeBetweenSecondAttack), new Near());
         Assert.Equal((2.5f, true, 18f, 1.2f), (cleaver.secondAttackDamage, cleaver.propulsion, cleaver.secondPropulsionAmount, cleaver.movementFactor));
         Assert.Equal((0.5f, false), (stock.timeBetweenBaseAttack, stock.propulsion));
