@@ -65,24 +65,40 @@ void ShowPlayers(string after)
         Console.WriteLine($"Host:   {p.name,-22} health {p.health,5:F0}{(p.isKilled ? " (killed)" : "")}  at {p.transform.position}");
 }
 
-var hammer = Game.Give(you, SpawnerManager.NameToWeaponDict["MG_Gravhammer"]).GetComponent<MeleeWeapon>();
-hammer.TriggerAttack(false);
-ShowPlayers("first swing of the gravity hammer");
-Engine.RunFor(2f);
-hammer.TriggerAttack(true);
-ShowPlayers("second swing of the gravity hammer");
-UnityEngine.Object.Destroy(hammer.gameObject);
+GameObject Give(PlayerHealth player, string name, string what)
+{
+    if (SpawnerManager.NameToWeaponDict.TryGetValue(name, out var weapon)) return Game.Give(player, weapon);
+    Console.WriteLine($"Host: {what} is switched off, so that step is skipped");
+    return null;
+}
 
-string Lamp(GameObject gun) => gun.GetComponentInChildren<Light>(true).enabled ? "on" : "off";
+var hammer = Give(you, "MG_Gravhammer", "the gravity hammer")?.GetComponent<MeleeWeapon>();
+if (hammer != null)
+{
+    hammer.TriggerAttack(false);
+    ShowPlayers("first swing of the gravity hammer");
+    Engine.RunFor(2f);
+    hammer.TriggerAttack(true);
+    ShowPlayers("second swing of the gravity hammer");
+    UnityEngine.Object.Destroy(hammer.gameObject);
+}
 
-var yourGun = Game.Give(you, SpawnerManager.NameToWeaponDict["MG_BulletHose"]);
-Engine.RunFrames(2);
-Console.WriteLine($"Host: you hold the bullet hose, its lamp is {Lamp(yourGun)}");
-var keyName = plugin.Config.Bind("Looks", "FlashlightKey", "F", "").Value;
-var key = Enum.TryParse(keyName, true, out Key parsed) ? parsed : Key.F;
-Keyboard.current.Press(key);
-Engine.RunFrames(2);
-Console.WriteLine($"Host: you pressed {key}, its lamp is {Lamp(yourGun)}");
-var theirGun = Game.Give(players[1], SpawnerManager.NameToWeaponDict["MG_SlugGun"]);
-Engine.RunFrames(2);
-Console.WriteLine($"Host: the enemy in front holds the slug gun, its lamp is {Lamp(theirGun)}");
+string Lamp(GameObject gun) => gun.GetComponentInChildren<Light>(true) is { } lamp ? $"its lamp is {(lamp.enabled ? "on" : "off")}" : "it has no lamp";
+
+var yourGun = Give(you, "MG_BulletHose", "the bullet hose");
+if (yourGun != null)
+{
+    Engine.RunFrames(2);
+    Console.WriteLine($"Host: you hold the bullet hose, {Lamp(yourGun)}");
+    var keyName = plugin.Config.Bind("Looks", "FlashlightKey", "F", "").Value;
+    var key = Enum.TryParse(keyName, true, out Key parsed) ? parsed : Key.F;
+    Keyboard.current.Press(key);
+    Engine.RunFrames(2);
+    Console.WriteLine($"Host: you pressed {key}, {Lamp(yourGun)}");
+}
+var theirGun = Give(players[1], "MG_SlugGun", "the slug gun");
+if (theirGun != null)
+{
+    Engine.RunFrames(2);
+    Console.WriteLine($"Host: the enemy in front holds the slug gun, {Lamp(theirGun)}");
+}
