@@ -185,6 +185,7 @@ namespace MoreGuns
                 RenderTexture.ReleaseTemporary(rt);
                 Plugin.Export("preview_" + id + ".png", strip.EncodeToPNG());
                 UnityEngine.Object.DestroyImmediate(strip);
+                UnityEngine.Object.DestroyImmediate(red); UnityEngine.Object.DestroyImmediate(blue);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Preview " + id + ": " + e.Message); }
             finally { UnityEngine.Object.DestroyImmediate(stage); }

@@ -2,8 +2,10 @@
  * Job 14: with ExportFiles on, the build leaves its listings, previews, reticles, skins and shots
  * in the export folder.
  */
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -45,5 +47,19 @@ public class ExportTests
             Assert.Equal(g.Template.GetComponent<Weapon>().fireClip.samples * 2 + 44, wav.Length);
         }
         Assert.False(File.Exists(Path.Combine(host.ExportDir, "MG_Featherweight_reticle.png")));
+    }
+
+    static readonly List<Material> markMaterials = new List<Material>();
+    static void Record(Material m) => markMaterials.Add(m);
+
+    [Fact]
+    public void APreviewLeavesNoMaterialBehind()
+    {
+        var harmony = new Harmony("tests.preview-marks");
+        harmony.Patch(AccessTools.Method(typeof(DevTools), "Mark"), prefix: new HarmonyMethod(typeof(ExportTests), nameof(Record)));
+        try { DevTools.Preview("MG_Viper", Guns.ById("MG_Viper").Template); }
+        finally { harmony.UnpatchAll("tests.preview-marks"); }
+        Assert.Equal(2, markMaterials.Distinct().Count());
+        Assert.All(markMaterials, m => Assert.False(m));
     }
 }
