@@ -6,7 +6,6 @@
  * renders three views side by side into one PNG. Path, V and Visible serve these two, and Mark
  * draws the scale marks. The cached cube mesh is the only state kept between calls.
  */
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Globalization;

@@ -2,8 +2,6 @@
  * Component holding a gravity hammer's tunable slam values and its per-slam runtime state.
  */
 using System.Collections.Generic;
-using FishNet;
-using HarmonyLib;
 using UnityEngine;
 
 namespace MoreGuns

@@ -10,17 +10,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using FishNet.Object;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace MoreGuns
 {

@@ -9,7 +9,6 @@
  * positions are given in the template root's local space, so the offset of the main renderer
  * inside the model does not move them.
  */
-using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

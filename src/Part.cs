@@ -2,14 +2,7 @@
  * Describes one piece of a custom weapon model: its shape kind, placement, size, rotation and
  * optional glow, created through static factories and adjusted with chained setters.
  */
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using FishNet.Object;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace MoreGuns
 {

@@ -14,7 +14,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using FishNet;
-using FishNet.Managing;
 using FishNet.Managing.Object;
 using FishNet.Object;
 using HarmonyLib;

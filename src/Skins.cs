@@ -13,7 +13,6 @@ using System.IO;
 using System.Threading.Tasks;
 using BepInEx;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace MoreGuns
 {

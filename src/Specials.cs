@@ -7,7 +7,6 @@
  * throwing.
  */
 using System;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
