@@ -104,8 +104,8 @@ public class Plugin : BaseUnityPlugin
 		// flashlight toggle (client): only while not typing in a text field
 		try
 		{
-			var kb = UnityEngine.InputSystem.Keyboard.current;
-			if (kb == null || flashKey == 0) return;
+			var kb = Keyboard.current;
+			if (kb == null || flashKey == Key.None) return;
 			// With no EventSystem or nothing selected, the GameObject converts to false, so the
 			// toggle fires.
 			if (kb[flashKey].wasPressedThisFrame && !UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject)
@@ -175,9 +175,9 @@ public class Plugin : BaseUnityPlugin
 	internal static void Dev(string msg) { if (ExportFiles != null && ExportFiles.Value) Log.LogInfo(msg); }
 
 	/// <summary>
-	/// Wraps the timer so a stage reads as using (Time_("name")).
+	/// Wraps the timer so a stage reads as using (Stage("name")).
 	/// </summary>
-	static StageTimer Time_(string key) => new StageTimer(key);
+	static StageTimer Stage(string key) => new StageTimer(key);
 
 	/// <summary>Registers the new guns again if the network prefab list was reset to its built-in size.</summary>
 	internal static void EnsureRegistered()
@@ -233,7 +233,7 @@ public class Plugin : BaseUnityPlugin
 				}
 				GameObject go;
 				// A clone made under the inactive holder stays inactive.
-				using (Time_("copy")) go = Object.Instantiate(src, holder.transform);
+				using (Stage("copy")) go = Object.Instantiate(src, holder.transform);
 				go.name = g.Id;
 				var item = go.GetComponent<ItemBehaviour>();
 				if (item != null) item.weaponName = g.Display;
@@ -244,7 +244,7 @@ public class Plugin : BaseUnityPlugin
 				// same field.
 				if (g.Setup != null)
 				{
-					try { using (Time_("setup")) g.Setup(go, weapon); }
+					try { using (Stage("setup")) g.Setup(go, weapon); }
 					catch (System.Exception e) { Log.LogError($"{g.Display} setup: {e}"); }
 				}
 				// Stats sets Weapon fields by name through reflection. Convert.ChangeType turns a
@@ -260,42 +260,41 @@ public class Plugin : BaseUnityPlugin
 				// one failure still leaves a registered gun.
 				if (UniqueModels.Value)
 				{
-					try { using (Time_("parts")) Models.AddPainted(g, go); }
+					try { using (Stage("parts")) Models.AddPainted(g, go); }
 					catch (System.Exception e) { Log.LogError($"{g.Display} model: {e}"); }
 				}
-				if (UniqueSkins.Value) { try { using (Time_("skins")) Skins.Apply(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} skin: {e}"); } }
-				if (UniqueSounds.Value) { try { using (Time_("sounds")) Sounds.Apply(g, weapon); } catch (System.Exception e) { Log.LogError($"{g.Display} sound: {e}"); } }
-				if (UniqueModels.Value) { try { using (Time_("glow")) Models.AddGlow(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} model glow: {e}"); } }
-				try { using (Time_("sights")) Sights.Apply(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} sight: {e}"); }
+				if (UniqueSkins.Value) { try { using (Stage("skins")) Skins.Apply(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} skin: {e}"); } }
+				if (UniqueSounds.Value) { try { using (Stage("sounds")) Sounds.Apply(g, weapon); } catch (System.Exception e) { Log.LogError($"{g.Display} sound: {e}"); } }
+				if (UniqueModels.Value) { try { using (Stage("glow")) Models.AddGlow(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} model glow: {e}"); } }
+				try { using (Stage("sights")) Sights.Apply(g, go); } catch (System.Exception e) { Log.LogError($"{g.Display} sight: {e}"); }
 				// The flashlight is added whatever UniqueModels says, but only when Models.Holder
 				// returns something.
 				try { var pr = Models.Holder(go); if (pr != null) GunLight.Add(g, go, pr); }
 				catch (System.Exception e) { Log.LogError($"{g.Display} flashlight: {e}"); }
 				if (ExportFiles.Value) DevTools.Preview(g.Id, go);
-				var net2 = go.GetComponent<NetworkObject>();
+				var netObj = go.GetComponent<NetworkObject>();
 				// Taken once, just before the first AddObject, so it counts only the built-in
 				// prefabs.
 				if (baseCount < 0)
 				{
 					baseCount = net.SpawnablePrefabs.GetObjectCount();
-					PrefabObjects arr = net.SpawnablePrefabs;
-					arr.hideFlags |= HideFlags.DontUnloadUnusedAsset;
+					net.SpawnablePrefabs.hideFlags |= HideFlags.DontUnloadUnusedAsset;
 				}
-				using (Time_("register")) net.SpawnablePrefabs.AddObject(net2, false);
-				ours.Add(net2);
+				using (Stage("register")) net.SpawnablePrefabs.AddObject(netObj, false);
+				ours.Add(netObj);
 				// Template is set only after registration, and spawn pools select on it.
 				g.Template = go;
 				made.Add(go);
-				Log.LogInfo($"Gun ready: {g.Display} (from {g.Base}, network id {net2.PrefabId})");
+				Log.LogInfo($"Gun ready: {g.Display} (from {g.Base}, network id {netObj.PrefabId})");
 			}
-			Log.LogInfo($"Built {made.Count} guns in {sw.ElapsedMilliseconds} ms ({string.Join(", ", System.Linq.Enumerable.Select(stageMs, kv => $"{kv.Key} {kv.Value} ms"))})");
+			Log.LogInfo($"Built {made.Count} guns in {sw.ElapsedMilliseconds} ms ({string.Join(", ", stageMs.Select(kv => $"{kv.Key} {kv.Value} ms"))})");
 			// Only enabled guns are appended. With 40 weapons and 3 enabled guns, they get indices
 			// 40 to 42 in NameToIndexDict.
 			if (InRandomizer.Value && made.Count > 0)
 			{
 				var i0 = SpawnerManager.AllWeapons.Length;
-				SpawnerManager.AllWeapons = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(SpawnerManager.AllWeapons,
-					System.Linq.Enumerable.Where(made, a => Guns.ById(a.name).Enabled.Value)));
+				SpawnerManager.AllWeapons = SpawnerManager.AllWeapons.Concat(
+					made.Where(a => Guns.ById(a.name).Enabled.Value)).ToArray();
 				for (var i = i0; i < SpawnerManager.AllWeapons.Length; i++)
 				{
 					var g = SpawnerManager.AllWeapons[i];
@@ -311,7 +310,7 @@ public class Plugin : BaseUnityPlugin
 	static void RandomMenu_Postfix()
 	{
 		// Only counts weaponInfo keys starting with MG_ for the log; the menu itself is unchanged.
-		var mine = System.Linq.Enumerable.Count(SpawnerManager.weaponInfo.Keys, k => k.StartsWith("MG_"));
+		var mine = SpawnerManager.weaponInfo.Keys.Count(k => k.StartsWith("MG_"));
 		Log.LogInfo($"Random-weapons menu: {SpawnerManager.weaponInfo.Count} weapons, {mine} of them MoreGuns");
 	}
 
@@ -319,8 +318,8 @@ public class Plugin : BaseUnityPlugin
 	{
 		// Names are trimmed and lowercased on this side only, so an arsenal entry is dropped only
 		// if it is already in that form.
-		var ours = new HashSet<string>(System.Linq.Enumerable.Select(Guns.All, g => g.Display.Trim().ToLowerInvariant()));
-		__result = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(__result, n => !ours.Contains(n)));
+		var names = new HashSet<string>(Guns.All.Select(g => g.Display.Trim().ToLowerInvariant()));
+		__result = __result.Where(n => !names.Contains(n)).ToArray();
 	}
 
 	/// <summary>
