@@ -37,7 +37,7 @@ namespace MoreGuns
             foreach (var root in SpawnerManager.AllWeapons)
             {
                 if (root == null || root.name.StartsWith("MG_")) continue;
-                var stage = root.transform;
+                var rootT = root.transform;
                 foreach (var f in root.GetComponentsInChildren<MeshFilter>(true))
                 {
                     var mesh = f.sharedMesh;
@@ -46,12 +46,12 @@ namespace MoreGuns
                     // Maps the part's local space into the weapon root's space, so size and center
                     // are relative to the root wherever the prefab sits. For example, mesh bounds
                     // size (1,2,3) with a combined scale of 0.5 prints size=(0.500,1.000,1.500).
-                    var m = stage.worldToLocalMatrix * f.transform.localToWorldMatrix;
+                    var m = rootT.worldToLocalMatrix * f.transform.localToWorldMatrix;
                     var size = Vector3.Scale(mesh.bounds.size, m.lossyScale);
                     var center = m.MultiplyPoint3x4(mesh.bounds.center);
                     // A filter without a renderer prints mats=-, and an empty material slot prints
                     // null.
-                    parts.AppendLine($"{root.name}\t{Path(f.transform, stage)}\t{mesh.name}\tv={mesh.vertexCount}\tsize={V(size)}\tcenter={V(center)}"
+                    parts.AppendLine($"{root.name}\t{Path(f.transform, rootT)}\t{mesh.name}\tv={mesh.vertexCount}\tsize={V(size)}\tcenter={V(center)}"
                         + $"\tmats={(mr ? string.Join(",", mr.sharedMaterials.Select(x => x ? x.name : "null")) : "-")}");
                 }
             }
@@ -99,16 +99,16 @@ namespace MoreGuns
                 // Parked far below the play area, while layer 31 and the culling masks keep the
                 // copies apart from other lights and cameras.
                 stage.transform.position = new Vector3(0, -5000, 0);
-                var stageT = template.transform;
+                var templateT = template.transform;
                 // The copy skips disabled renderers and inactive parts.
                 foreach (var mr in template.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     var f = mr.GetComponent<MeshFilter>();
-                    if (f == null || f.sharedMesh == null || !mr.enabled || !Visible(mr.transform, stageT)) continue;
+                    if (f == null || f.sharedMesh == null || !mr.enabled || !Visible(mr.transform, templateT)) continue;
                     // The copy's position, rotation and scale are rebuilt from this root-relative
                     // matrix, so it keeps the part's placement without being parented to the
                     // template.
-                    var m = stageT.worldToLocalMatrix * mr.transform.localToWorldMatrix;
+                    var m = templateT.worldToLocalMatrix * mr.transform.localToWorldMatrix;
                     var part = new GameObject("p") { layer = Layer };
                     part.transform.SetParent(stage.transform, false);
                     part.transform.localPosition = m.GetColumn(3);
@@ -139,7 +139,7 @@ namespace MoreGuns
                 var light = lightGo.AddComponent<Light>();
                 light.type = LightType.Directional;
                 light.intensity = 1.2f;
-                light.cullingMask = int.MinValue; // layer 31 only
+                light.cullingMask = 1 << Layer;
                 lightGo.transform.rotation = Quaternion.Euler(40, -30, 0);
 
                 var camGo = new GameObject("c");
@@ -149,7 +149,7 @@ namespace MoreGuns
                 // every frame.
                 cam.enabled = false;
                 cam.orthographic = true;
-                cam.cullingMask = int.MinValue;
+                cam.cullingMask = 1 << Layer;
                 cam.clearFlags = CameraClearFlags.SolidColor;
                 cam.backgroundColor = new Color(0.35f, 0.37f, 0.4f);
                 cam.nearClipPlane = 0.01f;
