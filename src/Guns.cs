@@ -77,8 +77,8 @@ namespace MoreGuns
                 // The walk stops at the first transform with an ItemBehaviour, starting with the
                 // weapon's own, or else at the top of the hierarchy. The check ignores case, so
                 // roots named Grenade or LandMine both match.
-                var path = t.name.ToLowerInvariant();
-                if (path.Contains("grenade") || path.Contains("mine")) return SpawnKind.None;
+                var rootName = t.name.ToLowerInvariant();
+                if (rootName.Contains("grenade") || rootName.Contains("mine")) return SpawnKind.None;
                 // Single-shot launchers are left out.
                 if (Traverse.Create(w).Field("currentAmmo").GetValue() is int n && n <= 1) return SpawnKind.None;
                 // Also reached when currentAmmo is missing or not an int, since the pattern then

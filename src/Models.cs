@@ -427,8 +427,8 @@ namespace MoreGuns
         /// without a MeshFilter or mesh are skipped. On a tie, the first in hierarchy order wins,
         /// because OrderByDescending keeps input order.
         /// </summary>
-        private static MeshRenderer MainRenderer(GameObject t) =>
-            t.GetComponentsInChildren<MeshRenderer>(true)
+        private static MeshRenderer MainRenderer(GameObject template) =>
+            template.GetComponentsInChildren<MeshRenderer>(true)
                 .Where(r => r.GetComponent<MeshFilter>()?.sharedMesh != null && !r.name.StartsWith("MG_"))
                 .OrderByDescending(r => r.GetComponent<MeshFilter>().sharedMesh.vertexCount)
                 .FirstOrDefault();

@@ -88,7 +88,7 @@ internal static class Sights
                             // Thick posts begin at 35% of centre, about 179 pixels out, leaving
                             // only the 1.4-pixel lines near the middle.
                             bool posts = (ax < thick && ay > centre * 0.35f) || (ay < thick && ax > centre * 0.35f && dy >= -thick);
-                            if (fine | posts) c = new Color(0.02f, 0.02f, 0.02f, 1f);
+                            if (fine || posts) c = new Color(0.02f, 0.02f, 0.02f, 1f);
                             // range dots along the crosshair
                             for (int i = 1; i <= 4; i++)
                             {
