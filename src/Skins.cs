@@ -212,7 +212,7 @@ namespace MoreGuns
         {
             // Computed once per process; later calls return the stored path.
             if (cacheDir != null) return cacheDir;
-            string root = Path.Combine(Paths.CachePath, "MoreGuns");
+            string root = Path.Combine(Paths.CachePath, Plugin.Name);
             // The module version id printed as 32 hex digits is cut to its first 12 to name the
             // directory.
             string build = typeof(Skins).Assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 12);

@@ -460,7 +460,7 @@ internal static class Sounds  // synthesized gunshot voices
         // These defaults also come back with a null result, when there is no file or parsing
         // fails.
         channels = 1; rate = SR;
-        string path = Path.Combine(Paths.ConfigPath, "MoreGuns", "sounds", id + ".wav");
+        string path = Path.Combine(Paths.ConfigPath, Plugin.Name, "sounds", id + ".wav");
         if (!File.Exists(path)) return null;
         try
         {
