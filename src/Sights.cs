@@ -105,7 +105,7 @@ internal static class Sights
                         }
                         break;
                 }
-                px[y * size + x] = (Color32)c;
+                px[y * size + x] = c;
             }
         });
         var t = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = g.Id + "_reticle", filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
